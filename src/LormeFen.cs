@@ -574,7 +574,7 @@ namespace LormeFen
             }
             catch(Exception ex)
             {
-                this.WriteErrorTrace(string.Format("Exception occurred while attempting to get the motor status on the device {0} COM port {1}. Error Message: {2}", deviceId, GetDeviceComPort(deviceId), ex.ToString()), TraceLevel.Release);
+                this.WriteErrorTrace(string.Format("Exception occurred while attempting to set the continuous mode on the device {0} COM port {1}. Error Message: {2}", deviceId, GetDeviceComPort(deviceId), ex.ToString()), TraceLevel.Release);
                 result = FAILURE;
             }
 
