@@ -478,7 +478,7 @@ namespace LormeFen
                 else
                 {
                     // Only single-bit values match a named case; a byte with several fault bits
-                    // set falls to default.
+                    // set falls to default, which reports them as faults.
                     switch (statusCode)
                     {
                         case LockedMotor:
@@ -531,10 +531,14 @@ namespace LormeFen
                             break;
 
                         // Unlisted codes still count as success; the raw byte is passed out for
-                        // the caller to interpret.
+                        // the caller to interpret, and any fault bits in it are reported as faults.
                         default:
                             MotorStatus = statusCode;
                             MotorStatusMessage = "Code is a non-error code.";
+                            if ((statusCode & (LockedMotor | HallFailure | MotorOverheat | BadFan | MasterSlaveError | ElectroicsOverheat)) != 0)
+                            {
+                                MotorStatusMessage = "Faults are being reported by the device.";
+                            }
                             this.WriteTrace(string.Format("Device {0} has a motor status of {1} with message: {2}.", deviceId, statusCode, MotorStatusMessage), TraceLevel.Release);
                             result = SUCCESS;
                             break;

@@ -56,8 +56,9 @@ namespace LormeFen.DeviceObjects
             try
             {
                 comLogger.Debug("Attempting to open " + port + ".");
-                // Each Connect creates a new port object; the previous one is replaced without
-                // being closed here.
+                // Each Connect creates a new port object; the previous one is closed first so its
+                // handle is released.
+                serialPort.Close();
                 serialPort = new SerialPort(port, 9600, Parity.None, 8, StopBits.One);
                 serialPort.ReadBufferSize = 196;
                 serialPort.WriteBufferSize = 196;

@@ -63,7 +63,8 @@ namespace LormeFen.Tests
         [Theory]
         [InlineData("80", 0x80, "Locked motor.")]
         [InlineData("00", 0x00, "No errors currently being reported by the device.")]
-        [InlineData("84", 0x84, "Code is a non-error code.")]
+        [InlineData("84", 0x84, "Faults are being reported by the device.")]
+        [InlineData("02", 0x02, "Code is a non-error code.")]
         public void GetMotorStatusNamesTheCode(string status, int expectedStatus, string expectedMessage)
         {
             using var standIn = new StandIn(status);
