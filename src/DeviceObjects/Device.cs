@@ -215,9 +215,9 @@ namespace LormeFen.DeviceObjects
             { 
                 int bytesToSend = 5;
                 int bytesToRead = 4;
-                // Preamble 0x40 makes CreateCommand copy two data bytes; with 3 header bytes and a
-                // checksum the frame is 6 bytes, but only bytesToSend bytes are written.
-                byte byteToSend = PREAMBLE_MASK_2BYTE;//0x40;
+                // Preamble 0x20 makes CreateCommand copy one data byte; with 3 header bytes and a
+                // checksum the frame is bytesToSend bytes long.
+                byte commandCode = CMD_MASK_SETTARGETSPEED;//0x40;
                 byte[] cmd = new byte[MAX_COMMANDSIZE];
                 var data = new byte[7];
                 var goodData = new byte[MAX_COMMANDSIZE];
@@ -226,7 +226,7 @@ namespace LormeFen.DeviceObjects
                 data[0] = (byte)(((float)maxRPM / MAX_FANSPEED) * 255);
 
                 //create the command to send to the device
-                result = this.CreateCommand(CMD_MASK_GETSPEED, byteToSend, data, out cmd);
+                result = this.CreateCommand(PREAMBLE_MASK_1BYTE, commandCode, data, out cmd);
 
                 //send the command to the device
                 result = this.serialCom.Send(cmd, bytesToSend, bytesToRead, out goodData);
@@ -237,7 +237,7 @@ namespace LormeFen.DeviceObjects
                     bytesToSend = 6; //0x06
                     bytesToRead = 4;
 
-                    byteToSend = CMD_MASK_WRITE_EEPROM;//0xC0;
+                    commandCode = CMD_MASK_WRITE_EEPROM;//0xC0;
                     cmd = new byte[MAX_COMMANDSIZE];
                     data = new byte[7];
                     goodData = new byte[MAX_COMMANDSIZE];
@@ -250,7 +250,7 @@ namespace LormeFen.DeviceObjects
                     data[1] = (byte)(targetValue);
 
                     //commmand
-                    result = this.CreateCommand(CMD_MASK_SETTARGETSPEED, byteToSend, data, out cmd);
+                    result = this.CreateCommand(PREAMBLE_MASK_2BYTE, commandCode, data, out cmd);
 
                     //send the command to the device
                     result = this.serialCom.Send(cmd, bytesToSend, bytesToRead, out goodData);
@@ -305,7 +305,7 @@ namespace LormeFen.DeviceObjects
             int result = 1;
             var bytesToSend = 6;
             var bytesToRead = 4;
-            var byteToSend = CMD_MASK_WRITE_EEPROM;
+            var commandCode = CMD_MASK_WRITE_EEPROM;
             byte[] cmd = new byte[MAX_COMMANDSIZE];
             var data = new byte[7];
             var goodData = new byte[MAX_COMMANDSIZE];
@@ -317,7 +317,7 @@ namespace LormeFen.DeviceObjects
             try
             {
                 //commmand
-                result = this.CreateCommand(CMD_MASK_SETTARGETSPEED, byteToSend, data, out cmd);
+                result = this.CreateCommand(PREAMBLE_MASK_2BYTE, commandCode, data, out cmd);
 
                 //send the command to the device
                 result = this.serialCom.Send(cmd, bytesToSend, bytesToRead, out goodData);
@@ -359,8 +359,8 @@ namespace LormeFen.DeviceObjects
             int result = -1;
             int bytesToSend = 4;
             int bytesToRead = 5;
-            // Preamble 0x20 copies one data byte, which stays 0 because data is freshly allocated.
-            var byteToSend = PREAMBLE_MASK_1BYTE;
+            // Preamble 0x00 copies no data byte, so the frame is the 3 header bytes and the checksum.
+            var commandCode = CMD_MASK_GETSPEED;
             byte[] cmd = new byte[MAX_COMMANDSIZE];
             var data = new byte[7];
             var goodData = new byte[MAX_COMMANDSIZE];
@@ -368,7 +368,7 @@ namespace LormeFen.DeviceObjects
             try
             {
                 //commmand
-                result = this.CreateCommand(CMD_MASK_GETSTATUS, byteToSend, data, out cmd);
+                result = this.CreateCommand(PREAMBLE_MASK_0BYTE, commandCode, data, out cmd);
 
                 if (result == 0)
                 {
@@ -428,18 +428,18 @@ namespace LormeFen.DeviceObjects
             byte result = 0xFF;
             int bytesToSend = 5;
             int bytesToRead = 6;
-            byte byteToSend = PREAMBLE_MASK_0BYTE;
+            byte commandCode = CMD_MASK_GETSTATUS;
             byte[] cmd = new byte[MAX_COMMANDSIZE];
             var data = new byte[7];
             var goodData = new byte[MAX_COMMANDSIZE];
 
             //Data
-            data[0] = 0x00;
+            data[0] = GETSTATUS_MOTOR;
 
             try
             {
                 //create the command
-                if (this.CreateCommand(PREAMBLE_MASK_1BYTE, byteToSend, data, out cmd) == 0)
+                if (this.CreateCommand(PREAMBLE_MASK_1BYTE, commandCode, data, out cmd) == 0)
                 {
                     //send the command to the device
                     if (this.serialCom.Send(cmd, bytesToSend, bytesToRead, out goodData) == 0)
@@ -483,12 +483,12 @@ namespace LormeFen.DeviceObjects
         /// <summary>
         /// A helper method to create a command for the fan device
         /// </summary>
-        /// <param name="byteToSend">Preamble value; its upper bits give the number of data bytes</param>
+        /// <param name="preamble">Preamble value; its upper bits give the number of data bytes</param>
         /// <param name="commandCode">The command value placed in the second byte</param>
         /// <param name="data">The data bytes of the command</param>
         /// <param name="command">The complete command including checksum</param>
         /// <returns>0 is successful, 1 is a failure</returns>
-        int CreateCommand(byte byteToSend, byte commandCode, byte[] data, out byte[] command)
+        int CreateCommand(byte preamble, byte commandCode, byte[] data, out byte[] command)
         {
             int result = 1;
             command = new byte[0];
@@ -496,12 +496,10 @@ namespace LormeFen.DeviceObjects
             {
                 // The top three bits of the preamble give the data byte count: 0x40 >> 5 = 2, 0x20
                 // >> 5 = 1, 0x00 >> 5 = 0.
-                var dataBytes = byteToSend >> 5;
-                byte byte1 = (byte)(byteToSend | 0x15);
-                byte byte2 = (byte)(commandCode | 0x01);
-                // Third header byte is fixed at 0x01, the same value as FAN_GROUP.
-                byte byte3 = 0x01;
-                var data1 = new byte[MAX_DATABYTES];
+                var dataBytes = preamble >> 5;
+                byte byte1 = (byte)(preamble | PREAMBLE_MASK);
+                byte byte2 = (byte)(commandCode | CMD_ADDR_MASK);
+                byte byte3 = FAN_GROUP;
                 byte checksum = 0;
                 byte[] cmd = new byte[MAX_COMMANDSIZE];
 
@@ -524,7 +522,7 @@ namespace LormeFen.DeviceObjects
                 // example header 0x55 0x01 0x01 with no data gives 0x55 ^ 0xFF = 0xAA.
                 for (int i = 0; i < (dataBytes + 3); i++)
                 {
-                    checksumCalc ^= Convert.ToByte(cmd[i]);
+                    checksumCalc ^= cmd[i];
                 }
                 checksum = (byte)(checksumCalc ^ CHECKSUM_MASK);
 
