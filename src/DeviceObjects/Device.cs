@@ -24,7 +24,7 @@ namespace LormeFen.DeviceObjects
         /// <summary>
         /// A masking value to create a firt byte
         /// </summary>
-        const byte PREAMBLE_MASK = (byte)(PREAMBLE_MASK_0BYTE | 0x15);
+        const byte PREAMBLE_MASK = PREAMBLE_MASK_0BYTE | 0x15;
         /// <summary>
         /// Preamble values whose bits from 5 up give the number of data bytes CreateCommand copies:
         /// 0x00 is none, 0x20 one, 0x40 two.
@@ -36,16 +36,16 @@ namespace LormeFen.DeviceObjects
         /// <summary>
         /// A masking value to create the second byte
         /// </summary>
-        const byte CMD_ADDR_MASK = (byte)0x01;
+        const byte CMD_ADDR_MASK = 0x01;
         /// <summary>
         /// Values for the second byte; CreateCommand ORs in 0x01.
         /// </summary>
-        const byte CMD_MASK_GETSTATUS = (byte)0x00;
-        const byte CMD_MASK_GETSPEED = (byte)0x20;
-        const byte CMD_MASK_SETTARGETSPEED = (byte)0x40;
-        const byte CMD_MASK_RESET = (byte)0x60;
-        const byte CMD_MASK_WRITE_EEPROM = (byte)0xC0;
-        const byte CMD_MASK_READ_EEPROM = (byte)0xE0;
+        const byte CMD_MASK_GETSTATUS = 0x00;
+        const byte CMD_MASK_GETSPEED = 0x20;
+        const byte CMD_MASK_SETTARGETSPEED = 0x40;
+        const byte CMD_MASK_RESET = 0x60;
+        const byte CMD_MASK_WRITE_EEPROM = 0xC0;
+        const byte CMD_MASK_READ_EEPROM = 0xE0;
 
         const byte GETSTATUS_MOTOR = 0x00;
         const byte GETSTATUS_TARGETVALUE = 0x06;
@@ -56,7 +56,7 @@ namespace LormeFen.DeviceObjects
         /// <summary>
         /// A masking value for the checksum
         /// </summary>
-        const byte CHECKSUM_MASK = (byte)(0xFF);
+        const byte CHECKSUM_MASK = 0xFF;
 
         /// <summary>
         /// the serial com object to enable the COM object to communicate with the device
@@ -219,7 +219,7 @@ namespace LormeFen.DeviceObjects
                 // checksum the frame is bytesToSend bytes long.
                 byte commandCode = CMD_MASK_SETTARGETSPEED;//0x40;
                 byte[] cmd = new byte[MAX_COMMANDSIZE];
-                var data = new byte[7];
+                var data = new byte[MAX_DATABYTES];
                 var goodData = new byte[MAX_COMMANDSIZE];
 
                 //calculate the value to send
@@ -239,15 +239,14 @@ namespace LormeFen.DeviceObjects
 
                     commandCode = CMD_MASK_WRITE_EEPROM;//0xC0;
                     cmd = new byte[MAX_COMMANDSIZE];
-                    data = new byte[7];
+                    data = new byte[MAX_DATABYTES];
                     goodData = new byte[MAX_COMMANDSIZE];
 
                     //Data
-                    data[0] = (byte)0x11;
+                    data[0] = 0x11;
 
                     // Treats ramp as a percent scaled to 0..255: 50 gives 127.5, truncated to 127.
-                    var targetValue = (ramp / 100f * 255f);
-                    data[1] = (byte)(targetValue);
+                    data[1] = (byte)(ramp / 100f * 255f);
 
                     //commmand
                     result = this.CreateCommand(PREAMBLE_MASK_2BYTE, commandCode, data, out cmd);
@@ -307,12 +306,12 @@ namespace LormeFen.DeviceObjects
             var bytesToRead = 4;
             var commandCode = CMD_MASK_WRITE_EEPROM;
             byte[] cmd = new byte[MAX_COMMANDSIZE];
-            var data = new byte[7];
+            var data = new byte[MAX_DATABYTES];
             var goodData = new byte[MAX_COMMANDSIZE];
 
             // The same register write as the second step of SetFanSpeed, with the value 0.
-            data[0] = (byte)0x11;
-            data[1] = (byte)0x00;
+            data[0] = 0x11;
+            data[1] = 0x00;
 
             try
             {
@@ -362,7 +361,7 @@ namespace LormeFen.DeviceObjects
             // Preamble 0x00 copies no data byte, so the frame is the 3 header bytes and the checksum.
             var commandCode = CMD_MASK_GETSPEED;
             byte[] cmd = new byte[MAX_COMMANDSIZE];
-            var data = new byte[7];
+            var data = new byte[MAX_DATABYTES];
             var goodData = new byte[MAX_COMMANDSIZE];
             
             try
@@ -382,7 +381,7 @@ namespace LormeFen.DeviceObjects
                             // Response byte 3 scaled to rpm with 250 as full scale: 125 gives
                             // 125/250 × 3400 = 1700 rpm. A value of 1 here collides with the
                             // failure code LormeFen checks for.
-                            result = (int)(((float)goodData[3] / 250f) * 3400f);
+                            result = (int)((goodData[3] / 250f) * MAX_FANSPEED);
 
                             // A zero reading does not clear spinning; only a successful StopFan
                             // does.
@@ -430,7 +429,7 @@ namespace LormeFen.DeviceObjects
             int bytesToRead = 6;
             byte commandCode = CMD_MASK_GETSTATUS;
             byte[] cmd = new byte[MAX_COMMANDSIZE];
-            var data = new byte[7];
+            var data = new byte[MAX_DATABYTES];
             var goodData = new byte[MAX_COMMANDSIZE];
 
             //Data
