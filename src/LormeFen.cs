@@ -85,9 +85,6 @@ namespace LormeFen
             // The config file is looked up beside the assembly, not in the host's working
             // directory, because a COM host may run from anywhere.
             string pathToLoggerConfiguration = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LormeFen_NLog.config");
-            // Temporary logger so the readonly field is assigned before logFactory exists; it is
-            // replaced two lines later.
-            logger = LogManager.GetCurrentClassLogger();
             bool configLoadedSuccessfully = InitializeLogConfiguration(pathToLoggerConfiguration);
             // Must follow InitializeLogConfiguration, which is what assigns logFactory; calling it
             // earlier would throw a NullReferenceException.
@@ -221,11 +218,11 @@ namespace LormeFen
                 this.WriteTrace("Attempting to connect to a device at COM port: " + comPort, TraceLevel.Release);
 
                 //get a device that is located on the com port
-                var foundThermalCycler = deviceDictionary.Any(x => x.Value.COMPort == comPort);
+                var foundDevice = deviceDictionary.Any(x => x.Value.COMPort == comPort);
 
                 // A port already in the dictionary reuses its id, so reconnecting after Disconnect
                 // gives the host the same id back.
-                if (foundThermalCycler)
+                if (foundDevice)
                 {
                     //grab the first device found with the com port as a parameter
                     var kvp = deviceDictionary.First(x => x.Value.COMPort == comPort);
