@@ -231,13 +231,13 @@ namespace LormeFen.DeviceObjects
     /// </summary>
     public static class ByteArrayExtentions
     {
-        public static string ConvertToString(this byte[] x)
+        public static string ConvertToString(this byte[] bytes)
         {
             string result = string.Empty;
 
-            foreach(var b in x)
+            foreach(var b in bytes)
             {
-                result += Convert.ToInt32(b).ToString() + " ";
+                result += b.ToString() + " ";
             }
 
             return result;
